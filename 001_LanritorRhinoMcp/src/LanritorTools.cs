@@ -16,10 +16,11 @@ namespace Lanritor.Mcp;
 [McpServerToolType]
 public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
 {
+    private const string Resume = " The same operationId again answers the recorded task without paying twice.";
+
     private static readonly JsonSerializerOptions Wire =
         new(JsonSerializerDefaults.Web) { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
 
-    /// <summary>Reads the host's open document.</summary>
     [McpServerTool, Description("Reports the host program and the session id of its open document.")]
     public async Task<HostContextReceipt> GetHostContext(CancellationToken cancellationToken = default)
     {
@@ -28,65 +29,46 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
         return new HostContextReceipt(settings.Host, context!.DocumentSessionId);
     }
 
-    /// <summary>Checks the API key against the generation service.</summary>
     [McpServerTool, Description("Reports whether an API key is set and the generation service accepts it.")]
     public async Task<HostControlCredentialStatusReceipt> GetCredentialStatus(
         CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrEmpty(settings.ApiKey)) return new(false, false);
-        using var response = await http.SendAsync(
-            ServiceRequest(HttpMethod.Get, "/v1/account"), cancellationToken);
+        using var response = await http.SendAsync(ServiceRequest(HttpMethod.Get, "/v1/account"), cancellationToken);
         return new(true, response.IsSuccessStatusCode);
     }
 
-    /// <summary>Creates a paid text-to-model task once per operation id.</summary>
-    [McpServerTool, Description("Creates a paid text-to-model task. Give the same operationId again to " +
-        "resume or to get the recorded task without paying twice.")]
+    [McpServerTool, Description("Creates a paid text-to-model task." + Resume)]
     public async Task<HostControlTextTaskCreationReceipt> CreateTextTask(
         string prompt, string? operationId = null, CancellationToken cancellationToken = default)
     {
         RequireApiKey();
         var context = await GetHostContext(cancellationToken);
-        var plan = new PreparedTextGeneration(
-            NewOperationId(operationId), context.DocumentSessionId, prompt);
+        var plan = new PreparedTextGeneration(NewOperationId(operationId), context.DocumentSessionId, prompt);
         var status = await DispatchAsync(
-            plan.OperationId,
-            "text_task_creation",
-            null,
-            new { type = "text_to_model", prompt = plan.Prompt },
-            cancellationToken);
+            plan.OperationId, "text_task_creation", null, new { type = "text_to_model", plan.Prompt }, cancellationToken);
         return new(status.OperationId, status.CreatedTaskId!);
     }
 
-    /// <summary>Creates a paid image-to-model task once per operation id.</summary>
-    [McpServerTool, Description("Creates a paid image-to-model task from an image file. Give the same " +
-        "operationId again to resume or to get the recorded task without paying twice.")]
+    [McpServerTool, Description("Creates a paid image-to-model task from an image file." + Resume)]
     public async Task<HostControlImageTaskCreationReceipt> CreateImageTask(
         string imagePath, string? operationId = null, CancellationToken cancellationToken = default)
     {
         RequireApiKey();
         var context = await GetHostContext(cancellationToken);
-        var plan = new PreparedImageGeneration(
-            NewOperationId(operationId), context.DocumentSessionId, imagePath);
-        var image = Convert.ToBase64String(
-            await File.ReadAllBytesAsync(plan.ImagePath, cancellationToken));
+        var plan = new PreparedImageGeneration(NewOperationId(operationId), context.DocumentSessionId, imagePath);
+        var image = Convert.ToBase64String(await File.ReadAllBytesAsync(plan.ImagePath, cancellationToken));
         var status = await DispatchAsync(
-            plan.OperationId,
-            "image_task_creation",
-            null,
-            new { type = "image_to_model", image },
-            cancellationToken);
+            plan.OperationId, "image_task_creation", null, new { type = "image_to_model", image }, cancellationToken);
         return new(status.OperationId, status.CreatedTaskId!);
     }
 
-    /// <summary>Reads an operation's journal.</summary>
     [McpServerTool, Description("Reports the journaled state of a paid creation operation.")]
     public HostControlOperationStatusReceipt GetOperationStatus(string operationId) =>
         ReadJournal(JournalPath(operationId)) ??
         throw new McpException($"operation_not_found: no operation {operationId} is journaled.");
 
-    /// <summary>Asks the generation service for a task's status.</summary>
-    [McpServerTool, Description("Reports a generation service task's type and status.")]
+    [McpServerTool, Description("Reports a generation task's type and status.")]
     public async Task<HostControlTaskStatusReceipt> GetTaskStatus(
         string taskId, CancellationToken cancellationToken = default)
     {
@@ -95,13 +77,10 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
         using var response = await http.SendAsync(
             ServiceRequest(HttpMethod.Get, $"/v1/tasks/{taskId}"), cancellationToken);
         ThrowIfRefused(response);
-        return (await response.Content.ReadFromJsonAsync<HostControlTaskStatusReceipt>(
-            Wire, cancellationToken))!;
+        return (await response.Content.ReadFromJsonAsync<HostControlTaskStatusReceipt>(Wire, cancellationToken))!;
     }
 
-    /// <summary>Creates a paid OBJ conversion of a finished generation task once per operation id.</summary>
-    [McpServerTool, Description("Creates a paid conversion of a finished generation task to OBJ. Give " +
-        "the same operationId again to resume or to get the recorded task without paying twice.")]
+    [McpServerTool, Description("Creates a paid conversion of a finished generation task to OBJ." + Resume)]
     public async Task<HostControlObjConversionCreationReceipt> CreateObjConversion(
         string sourceTaskId, string? operationId = null, CancellationToken cancellationToken = default)
     {
@@ -117,9 +96,8 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
         return new(status.OperationId, status.SourceTaskId!, status.CreatedTaskId!, "OBJ");
     }
 
-    /// <summary>Imports a task's model into the host's open document, once per operation id.</summary>
-    [McpServerTool, Description("Imports a task's model (OBJ from a conversion, or GLB straight from a " +
-        "generation task) into the open document. The operationId is the import's idempotency key.")]
+    [McpServerTool, Description("Imports a task's model (OBJ from a conversion, or GLB from a generation " +
+        "task) into the open document. The operationId is the import's idempotency key.")]
     public async Task<HostImportReceipt> ImportModel(
         string sourceTaskId,
         string artifactFormat = "OBJ",
@@ -138,67 +116,47 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
             importMode,
             string.Equals(artifactFormat, "GLB", StringComparison.Ordinal));
         using var output = await http.SendAsync(
-            ServiceRequest(HttpMethod.Get, $"/v1/tasks/{plan.ConversionTaskId}/output"),
-            cancellationToken);
+            ServiceRequest(HttpMethod.Get, $"/v1/tasks/{plan.ConversionTaskId}/output"), cancellationToken);
         ThrowIfRefused(output);
-        var content = Convert.ToBase64String(
-            await output.Content.ReadAsByteArrayAsync(cancellationToken));
+        var content = Convert.ToBase64String(await output.Content.ReadAsByteArrayAsync(cancellationToken));
         HttpResponseMessage answer;
         try
         {
             answer = await http.PostAsJsonAsync(
                 $"{settings.HostUrl}/import",
-                new
-                {
-                    idempotency_key = plan.OperationId,
-                    document_session_id = plan.DocumentSessionId,
-                    import_mode = plan.ImportMode,
-                    artifact_format = plan.ArtifactFormat,
-                    content,
-                },
+                new { idempotency_key = plan.OperationId, plan.DocumentSessionId, plan.ImportMode, plan.ArtifactFormat, content },
                 Wire,
                 cancellationToken);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !NeverSent(e))
         {
             throw new McpException(
-                $"mutation_state_uncertain: the import of operation {plan.OperationId} was sent " +
-                "and no answer came back; check the document before importing again.",
-                e);
+                $"mutation_state_uncertain: import {plan.OperationId} was sent and not answered; " +
+                "check the document before importing again.");
         }
 
         using (answer)
         {
             ThrowIfRefused(answer);
-            return (await answer.Content.ReadFromJsonAsync<HostImportReceipt>(
-                Wire, cancellationToken))!;
+            return (await answer.Content.ReadFromJsonAsync<HostImportReceipt>(Wire, cancellationToken))!;
         }
     }
 
     /// <summary>
-    /// Journals the operation, then asks the service for the task once: a created operation
-    /// answers its recorded task, and only a request that never left may be sent again.
+    /// Journals the operation, then asks the service for the task: a created operation answers its
+    /// recorded task, and only a request that never left may be sent again.
     /// </summary>
     private async Task<HostControlOperationStatusReceipt> DispatchAsync(
-        string operationId,
-        string kind,
-        string? sourceTaskId,
-        object body,
-        CancellationToken cancellationToken)
+        string operationId, string kind, string? sourceTaskId, object body, CancellationToken cancellationToken)
     {
         var path = JournalPath(operationId);
         var recorded = ReadJournal(path);
         var sameKind = string.Equals(recorded?.Kind, kind, StringComparison.Ordinal);
-        if (sameKind && string.Equals(recorded!.State, "created", StringComparison.Ordinal))
-        {
-            return recorded;
-        }
-
+        if (sameKind && string.Equals(recorded!.State, "created", StringComparison.Ordinal)) return recorded;
         if (recorded is not null && !(sameKind && recorded.CanResumeCreation))
         {
             throw new McpException(
-                $"operation_not_resumable: operation {operationId} is {recorded.Kind} " +
-                $"{recorded.State}; it may have created a task and is not sent again.");
+                $"operation_not_resumable: operation {operationId} is {recorded.Kind} {recorded.State}.");
         }
 
         var status = new HostControlOperationStatusReceipt(
@@ -207,8 +165,7 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
         HttpResponseMessage response;
         try
         {
-            response = await http.SendAsync(
-                ServiceRequest(HttpMethod.Post, "/v1/tasks", body), cancellationToken);
+            response = await http.SendAsync(ServiceRequest(HttpMethod.Post, "/v1/tasks", body), cancellationToken);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
@@ -219,12 +176,7 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
         {
             if (response.StatusCode is >= HttpStatusCode.BadRequest and < HttpStatusCode.InternalServerError)
             {
-                WriteJournal(path, status with
-                {
-                    State = "request_rejected",
-                    MayHaveCreatedRemoteTask = false,
-                    OperationInProgress = false,
-                });
+                WriteJournal(path, status with { State = "request_rejected", MayHaveCreatedRemoteTask = false, OperationInProgress = false });
                 ThrowIfRefused(response);
             }
 
@@ -232,18 +184,8 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
                 ? (await response.Content.ReadFromJsonAsync<JsonElement>(cancellationToken))
                     .GetProperty("task_id").GetString()
                 : null;
-            if (!LanritorTaskId.IsValid(taskId))
-            {
-                throw Failed(false, $"the service answered {(int)response.StatusCode} without a task id");
-            }
-
-            status = status with
-            {
-                State = "created",
-                CreatedTaskId = taskId,
-                TaskIdDurable = true,
-                OperationInProgress = false,
-            };
+            if (!LanritorTaskId.IsValid(taskId)) throw Failed(false, $"answer {(int)response.StatusCode} without a task id");
+            status = status with { State = "created", CreatedTaskId = taskId, TaskIdDurable = true, OperationInProgress = false };
             WriteJournal(path, status);
             return status;
         }
@@ -271,31 +213,23 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
 
     private void RequireApiKey()
     {
-        if (string.IsNullOrEmpty(settings.ApiKey))
-        {
-            throw new McpException("credential_invalid: no API key is set (Lanritor:ApiKey).");
-        }
+        if (string.IsNullOrEmpty(settings.ApiKey)) throw new McpException("credential_invalid: no API key is set.");
     }
 
     private static void RequireTaskId(string taskId)
     {
-        if (!LanritorTaskId.IsValid(taskId))
-        {
-            throw new McpException($"invalid_task_id: '{taskId}' is not a lower-case GUID.");
-        }
+        if (!LanritorTaskId.IsValid(taskId)) throw new McpException($"invalid_task_id: '{taskId}'.");
     }
 
-    private static string NewOperationId(string? operationId) =>
-        operationId ?? Guid.NewGuid().ToString("D");
+    private static string NewOperationId(string? operationId) => operationId ?? Guid.NewGuid().ToString("D");
 
     private string JournalPath(string operationId) => LanritorTaskId.IsValid(operationId)
         ? Path.Combine(settings.StateDirectory, operationId + ".json")
-        : throw new McpException($"invalid_operation_id: '{operationId}' is not a lower-case GUID.");
+        : throw new McpException($"invalid_operation_id: '{operationId}'.");
 
-    private static HostControlOperationStatusReceipt? ReadJournal(string path) =>
-        File.Exists(path)
-            ? JsonSerializer.Deserialize<HostControlOperationStatusReceipt>(File.ReadAllText(path), Wire)
-            : null;
+    private static HostControlOperationStatusReceipt? ReadJournal(string path) => File.Exists(path)
+        ? JsonSerializer.Deserialize<HostControlOperationStatusReceipt>(File.ReadAllText(path), Wire)
+        : null;
 
     private static void WriteJournal(string path, HostControlOperationStatusReceipt status)
     {
@@ -304,22 +238,12 @@ public sealed class LanritorTools(LanritorMcpSettings settings, HttpClient http)
     }
 
     /// <summary>True when the connection was never made, so the request cannot have arrived.</summary>
-    private static bool NeverSent(Exception e) => e is HttpRequestException
-    {
-        HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError,
-    };
+    private static bool NeverSent(Exception e) =>
+        e is HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError };
 
     private static void ThrowIfRefused(HttpResponseMessage response)
     {
-        if (response.StatusCode == HttpStatusCode.Unauthorized)
-        {
-            throw new McpException("credential_rejected: the generation service refused the API key.");
-        }
-
-        if (!response.IsSuccessStatusCode)
-        {
-            throw new McpException(
-                $"request_rejected: {response.RequestMessage?.RequestUri} answered {(int)response.StatusCode}.");
-        }
+        if (response.StatusCode == HttpStatusCode.Unauthorized) throw new McpException("credential_rejected.");
+        if (!response.IsSuccessStatusCode) throw new McpException($"request_rejected: {(int)response.StatusCode}.");
     }
 }

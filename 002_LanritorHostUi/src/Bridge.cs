@@ -8,14 +8,11 @@ public sealed record HostContextReceipt(string Host, string DocumentSessionId);
 /// <summary>Whether an API key is set and whether the generation service accepts it.</summary>
 public sealed record HostControlCredentialStatusReceipt(bool Configured, bool Accepted);
 
-/// <summary>A planned text-to-model task, before it is dispatched.</summary>
+/// <summary>A text-to-model task, planned before it is dispatched.</summary>
 public sealed record PreparedTextGeneration(string OperationId, string DocumentSessionId, string Prompt);
 
-/// <summary>A planned image-to-model task, before it is dispatched.</summary>
-public sealed record PreparedImageGeneration(
-    string OperationId,
-    string DocumentSessionId,
-    string ImagePath);
+/// <summary>An image-to-model task, planned before it is dispatched.</summary>
+public sealed record PreparedImageGeneration(string OperationId, string DocumentSessionId, string ImagePath);
 
 /// <summary>The task a text-to-model operation created.</summary>
 public sealed record HostControlTextTaskCreationReceipt(string OperationId, string TaskId);
@@ -39,19 +36,16 @@ public sealed record HostControlOperationStatusReceipt(
 /// <summary>A task's type and status as the generation service reports them.</summary>
 public sealed record HostControlTaskStatusReceipt(string TaskId, string Type, string Status);
 
-/// <summary>A planned OBJ conversion of a finished generation task.</summary>
+/// <summary>An OBJ conversion of a finished generation task, planned before it is dispatched.</summary>
 public sealed record PreparedObjConversion(string OperationId, string SourceTaskId);
 
 /// <summary>The conversion task an OBJ conversion operation created.</summary>
 public sealed record HostControlObjConversionCreationReceipt(
-    string OperationId,
-    string SourceTaskId,
-    string ConversionTaskId,
-    string Format);
+    string OperationId, string SourceTaskId, string ConversionTaskId, string Format);
 
 /// <summary>
-/// A planned import into the host's open document. <see cref="ConversionTaskId"/> is the task whose
-/// output is imported: the conversion task, or the generation task for a direct GLB.
+/// A planned import into the open document. <see cref="ConversionTaskId"/> is the task whose output
+/// is imported: the conversion task, or the generation task for a direct GLB.
 /// </summary>
 public sealed record PreparedObjImport(
     string OperationId,
@@ -75,6 +69,5 @@ public static class LanritorTaskId
 {
     /// <summary>A task id is a GUID in its lower-case "D" form.</summary>
     public static bool IsValid([NotNullWhen(true)] string? taskId) =>
-        Guid.TryParseExact(taskId, "D", out var id) &&
-        string.Equals(taskId, id.ToString("D"), StringComparison.Ordinal);
+        Guid.TryParseExact(taskId, "D", out var id) && string.Equals(taskId, id.ToString("D"), StringComparison.Ordinal);
 }
