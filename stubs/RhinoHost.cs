@@ -8,11 +8,7 @@ namespace Lanritor.Stubs;
 public static class RhinoHost
 {
     private sealed record ImportRequest(
-        string IdempotencyKey,
-        string DocumentSessionId,
-        string ImportMode,
-        string ArtifactFormat,
-        string? Content);
+        string IdempotencyKey, string DocumentSessionId, string ImportMode, string? Content);
 
     /// <summary>Maps the endpoints onto <paramref name="app"/>.</summary>
     public static void Map(WebApplication app)

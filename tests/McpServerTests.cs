@@ -9,7 +9,7 @@ using ModelContextProtocol.Protocol;
 
 namespace Lanritor.Tests;
 
-/// <summary>The stand-ins in-process on 127.0.0.1, and the built MCP server talking stdio to a client.</summary>
+/// <summary>The stand-ins in-process, and the built MCP server on stdio.</summary>
 public sealed class LanritorServerFixture : IAsyncLifetime
 {
     private readonly WebApplication standIns =
@@ -25,14 +25,14 @@ public sealed class LanritorServerFixture : IAsyncLifetime
         Client = await ConnectAsync("test-key");
     }
 
-    public Task<McpClient> ConnectAsync(string apiKey) =>
+    public Task<McpClient> ConnectAsync(string apiKey, string? serviceUrl = null) =>
         McpClient.CreateAsync(new StdioClientTransport(new()
         {
             Command = "dotnet",
             Arguments =
             [
                 typeof(LanritorMcpApplication).Assembly.Location,
-                $"--Lanritor:ServiceUrl={standIns.Urls.Single()}",
+                $"--Lanritor:ServiceUrl={serviceUrl ?? standIns.Urls.Single()}",
                 $"--Lanritor:HostUrl={standIns.Urls.Single()}",
                 $"--Lanritor:ApiKey={apiKey}",
                 $"--Lanritor:StateDirectory={stateDirectory}",
@@ -89,9 +89,14 @@ public sealed class McpServerTests(LanritorServerFixture server) : IClassFixture
     }
 
     [Fact]
-    public async Task RepeatedOperationIdMakesOneTask()
+    public async Task OperationThatNeverLeftIsResumedAndThenMakesOneTask()
     {
         var arguments = new Dictionary<string, object?> { ["prompt"] = "a lamp", ["operationId"] = Guid.NewGuid().ToString("D") };
+        await using (var offline = await server.ConnectAsync("test-key", "http://127.0.0.1:9"))
+        {
+            Assert.Contains("dispatch_failed", await ErrorAsync(offline, "create_text_task", arguments));
+        }
+
         var first = await CallAsync<HostControlTextTaskCreationReceipt>("create_text_task", arguments);
         Assert.Equal(first, await CallAsync<HostControlTextTaskCreationReceipt>("create_text_task", arguments));
     }

@@ -6,11 +6,7 @@ namespace Lanritor.Mcp;
 
 /// <summary>What the tools need to know: the host's name, where the service, host and journal are.</summary>
 public sealed record LanritorMcpSettings(
-    string Host,
-    string? ServiceUrl,
-    string? ApiKey,
-    string? HostUrl,
-    string StateDirectory);
+    string Host, string? ServiceUrl, string? ApiKey, string? HostUrl, string StateDirectory);
 
 /// <summary>The Lanritor MCP server, shared by every host program.</summary>
 public static class LanritorMcpApplication
