@@ -1,4 +1,4 @@
-#:project ../002_LanritorHostUi/LanritorHostUi.csproj
+#:project ../LanritorHostUi/LanritorHostUi.csproj
 // Walks one text generation through the panel's workflow state.
 using Lanritor.HostUi;
 
